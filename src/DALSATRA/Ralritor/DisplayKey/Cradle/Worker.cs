@@ -356,18 +356,16 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
                 pin = keyAuthenticationEditor.getKeyPIN(keyId.ToString());
                 // check if the pin exists else wait for 15 seconds
                 if (string.IsNullOrEmpty(pin) || pin.Length != 40) {
+                    counter--;
+                    if (counter <= 0) {
+                        AUTHENTICATION_RETRIES--;
+                        return false;
+                    }
                     GuiNotifier.sendStatus("Ready to eSYNC" + "AuthenticateKey$" + mlsCode + "-" + keyId);
                     Thread.Sleep(15000);
                 }
                 else {
                     isPinExists = false;
-                }
-                // counter also drops on the pass that finds the PIN, so a PIN first found on the
-                // fifth check is still treated as missing.
-                counter--;
-                if (counter <= 0) {
-                    AUTHENTICATION_RETRIES--;
-                    return false;
                 }
             }
 
@@ -451,16 +449,16 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
                 pin = keyAuthenticationEditor.getKeyPIN(keyId.ToString());
                 // check if the pin exists else wait for 15 seconds
                 if (string.IsNullOrEmpty(pin) || pin.Length != 4) {
+                    counter--;
+                    if (counter <= 0) {
+                        RESETPIN_RETRIES--;
+                        return false;
+                    }
                     GuiNotifier.sendStatus("Ready to eSYNC" + "ResetPIN$" + mlsCode + "-" + keyId);
                     Thread.Sleep(15000);
                 }
                 else {
                     isPinExists = false;
-                }
-                counter--;
-                if (counter <= 0) {
-                    RESETPIN_RETRIES--;
-                    return false;
                 }
             }
 
@@ -558,7 +556,8 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
                     }
                     else {
                         Console.WriteLine("Failed to connect to server.");
-                        cradle.sendError(System.Text.Encoding.ASCII.GetBytes("06"));
+                        if (checkNetworkConnectivity())
+                            cradle.sendError(System.Text.Encoding.ASCII.GetBytes("06"));
                         throw new DServiceConnectingException();
                     }
                 }
@@ -646,9 +645,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
             catch (Exception e) {
                 Console.WriteLine(e.Message + "\n");
                 log(mlsCode, keyId, Logger.Severity.Error, "eSYNC failed");
-                // "throw e" resets the stack trace; the trace already logged by mainLoop starts
-                // here.
-                throw e;
+                throw;
             }
 
         }
