@@ -1,7 +1,7 @@
 // Stand-in for the DisplayKEY cradle device, not its firmware. Plugged in = started: it makes a
 // pseudo-terminal with socat, lists it under SERIALCOMM in the registry that the program reads,
 // and answers there as a cradle that holds the key its command line names ("keyId:SYSTEM"), no
-// key ("none") or has no AC power ("nopower"). Unplugged = stopped (Ctrl-C).
+// key ("none") or has no AC power ("nopower"). Unplugged = stopped (Ctrl-C or kill).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -9,6 +9,8 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
+using Mono.Unix;
+using Mono.Unix.Native;
 
 namespace Stubs {
     public class CradleDevice {
@@ -149,11 +151,12 @@ namespace Stubs {
                 key.SetValue(valueName, port);
             }
             Console.WriteLine("Cradle: plugged in on {0} holding {1}. Ctrl-C unplugs it.", port, holding);
-            Console.CancelKeyPress += (sender, e) => {
-                e.Cancel = true;
-                if (!socat.HasExited)
-                    socat.Kill();
-            };
+            // Ctrl-C or kill unplugs: socat goes, and with it the pseudo-terminal.
+            UnixSignal[] unplug = { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
+            new Thread(() => {
+                UnixSignal.WaitAny(unplug);
+                socat.Kill();
+            }) { IsBackground = true }.Start();
 
             Stream fromPc = socat.StandardOutput.BaseStream;
             Stream toPc = socat.StandardInput.BaseStream;

@@ -10,30 +10,53 @@ using System.Net.Sockets;
 using System.Text;
 
 namespace Stubs {
-    public class Display {
+    public class Display : IDisposable {
         private const string PIN_PROMPT = "STATUS**Ready to eSYNCAuthenticateKey$";
         private const string RESET_PROMPT = "STATUS**Ready to eSYNCResetPIN$";
+
+        private readonly string installDir;
+        private readonly Dictionary<string, string[]> pins = new Dictionary<string, string[]>();
+        private readonly UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 17485));
+        /// <summary>
+        /// Every line received, in order.
+        /// </summary>
+        public readonly List<string> lines = new List<string>();
 
         /// <summary>
         /// answers: keyId=PIN or keyId=PIN/newPIN.
         /// </summary>
-        public static void run(string installDir, IEnumerable<string> answers) {
-            Dictionary<string, string[]> pins = new Dictionary<string, string[]>();
+        public Display(string installDir, IEnumerable<string> answers) {
+            this.installDir = installDir;
             foreach (string answer in answers) {
                 string[] parts = answer.Split('=');
                 pins[parts[0]] = parts[1].Split('/');
             }
+        }
 
-            using (UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 17485))) {
+        public static void run(string installDir, IEnumerable<string> answers) {
+            using (Display display = new Display(installDir, answers)) {
                 Console.WriteLine("Display: listening on 127.0.0.1:17485");
-                IPEndPoint sender = null;
-                while (true) {
-                    string text = Encoding.ASCII.GetString(udp.Receive(ref sender));
-                    Console.WriteLine("Display: " + text);
-                    string keyId = text.Substring(text.LastIndexOf('-') + 1);
-                    string[] pin;
-                    if (!pins.TryGetValue(keyId, out pin))
-                        continue;
+                display.listen();
+            }
+        }
+
+        /// <summary>
+        /// Receives until the display is disposed.
+        /// </summary>
+        public void listen() {
+            IPEndPoint sender = null;
+            while (true) {
+                string text;
+                try {
+                    text = Encoding.ASCII.GetString(udp.Receive(ref sender));
+                }
+                catch (Exception) {
+                    return;
+                }
+                Console.WriteLine("Display: " + text);
+                string keyId = text.Substring(text.LastIndexOf('-') + 1);
+                string[] pin;
+                if (pins.TryGetValue(keyId, out pin)) {
                     if (text.StartsWith(PIN_PROMPT)) {
                         Console.WriteLine("Display: PIN {0} entered for key {1}", pin[0], keyId);
                         setLine(Path.Combine(installDir, "keyauthenticationinfo.conf"), keyId, Protocol.pinHash(int.Parse(keyId), pin[0]));
@@ -43,14 +66,21 @@ namespace Stubs {
                         setLine(Path.Combine(installDir, "resetkey.conf"), keyId, pin[1]);
                     }
                 }
+                lock (lines) {
+                    lines.Add(text);
+                }
             }
         }
 
+        public void Dispose() {
+            udp.Close();
+        }
+
         private static void setLine(string path, string keyId, string value) {
-            List<string> lines = File.Exists(path) ? new List<string>(File.ReadAllLines(path)) : new List<string>();
-            lines.RemoveAll(line => line.StartsWith(keyId + "="));
-            lines.Add(keyId + "=" + value);
-            File.WriteAllLines(path, lines);
+            List<string> fileLines = File.Exists(path) ? new List<string>(File.ReadAllLines(path)) : new List<string>();
+            fileLines.RemoveAll(line => line.StartsWith(keyId + "="));
+            fileLines.Add(keyId + "=" + value);
+            File.WriteAllLines(path, fileLines);
         }
     }
 }

@@ -40,10 +40,10 @@ namespace Stubs {
         }
 
         /// <summary>
-        /// ACK FE 09 F1 00 00 00 K1 K2 EF, NACK FE 09 F0 00 00 reason K1 K2 EF.
+        /// ACK FE 09 F1 00 00 00 K1 K2 EF, or NACK FE 09 F0 00 00 reason K1 K2 EF.
         /// </summary>
         public static byte[] reply(bool ack, byte reason) {
-            return build(ack ? ACK : NACK, 0, 0, reason);
+            return ack ? build(ACK, 0, 0, 0) : build(NACK, 0, 0, reason);
         }
 
         /// <summary>
