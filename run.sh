@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds and runs the cradle service, its stand-ins and its tests under Mono (see README.md).
-#   bash run.sh test                      build everything and run the tests
+#   bash run.sh test [xunit options]      build everything and run the tests
 #   bash run.sh start [keyId=PIN[/newPIN]..]  the program, with the stand-in dKey service and display
 #   bash run.sh cradle [keyId:SYSTEM|none|nopower] [PORT]   plug in a stand-in cradle; Ctrl-C unplugs it
 set -euo pipefail
@@ -24,7 +24,7 @@ case "${1:-}" in
         export MONO_REGISTRY_PATH=$RUN/test-registry
         cd tests/bin/Debug/net48
         set +e
-        LD_PRELOAD=$RUN/modemlines.so mono "$runner" Tests.dll -parallel none | tee "$RUN/test.out"
+        LD_PRELOAD=$RUN/modemlines.so mono "$runner" Tests.dll -parallel none "${@:2}" | tee "$RUN/test.out"
         status=${PIPESTATUS[0]}
         summary=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*' "$RUN/test.out" | tail -n 1)
         total=$(echo "$summary" | sed 's/Total: \([0-9]*\).*/\1/')
