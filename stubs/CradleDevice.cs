@@ -138,6 +138,8 @@ namespace Stubs {
         /// </summary>
         public static void run(string port, string holding) {
             CradleDevice device = new CradleDevice(holding);
+            // A link that a killed stand-in left behind.
+            File.Delete(port);
             ProcessStartInfo socatInfo = new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + port + " STDIO");
             socatInfo.UseShellExecute = false;
             socatInfo.RedirectStandardInput = true;
@@ -155,7 +157,7 @@ namespace Stubs {
             UnixSignal[] unplug = { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
             new Thread(() => {
                 UnixSignal.WaitAny(unplug);
-                socat.Kill();
+                Syscall.kill(socat.Id, Signum.SIGTERM);
             }) { IsBackground = true }.Start();
 
             Stream fromPc = socat.StandardOutput.BaseStream;

@@ -20,11 +20,16 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle.Tests {
             using (Display display = TestEnvironment.startDisplay()) {
                 for (int plugs = 1; plugs <= 2; plugs++) {
                     Process cradle = Process.Start("mono", "Stubs.exe cradle " + port + " none");
-                    Assert.True(lookUntil(ports => ports.Contains(port)));
-                    Assert.Contains(port, File.ReadAllLines("port.conf"));
-                    Assert.True(TestEnvironment.waitFor(display, "STATUS**Cradle empty", plugs, 20));
-
-                    Process.Start("kill", "-INT " + cradle.Id).WaitForExit();
+                    try {
+                        Assert.True(lookUntil(ports => ports.Contains(port)));
+                        Assert.Contains(port, File.ReadAllLines("port.conf"));
+                        Assert.True(TestEnvironment.waitFor(display, "STATUS**Cradle empty", plugs, 20));
+                    }
+                    finally {
+                        // Unplugged as Ctrl-C does it; a child left running would hold the test
+                        // run's output open.
+                        Process.Start("kill", "-INT " + cradle.Id).WaitForExit();
+                    }
                     Assert.True(TestEnvironment.waitFor(display, "STATUS**No cradle detected.", plugs, 20));
                     Assert.DoesNotContain(port, File.ReadAllLines("port.conf"));
                     Assert.Contains("1C: Cradle disconnected", File.ReadAllText("esync.log"));
