@@ -18,15 +18,13 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle.Tests {
         }
 
         /// <summary>
-        /// Waits until the display has got the line 'count' times, and says whether it did.
+        /// Waits until the display has got the line 'times' times, and says whether it did.
         /// </summary>
-        public static bool waitFor(Display display, string line, int count, int seconds) {
+        public static bool waitFor(Display display, string line, int times, int seconds) {
             Stopwatch watch = Stopwatch.StartNew();
             while (watch.Elapsed.TotalSeconds < seconds) {
-                lock (display.lines) {
-                    if (display.lines.FindAll(received => received == line).Count >= count)
-                        return true;
-                }
+                if (count(display, line) >= times)
+                    return true;
                 Thread.Sleep(100);
             }
             return false;
