@@ -171,20 +171,16 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
 		private string getResponse(WebRequest podQuery)
 		{
 			//request a response
-			WebResponse podResponse = podQuery.GetResponse();
-			System.IO.Stream rstream = podResponse.GetResponseStream();
-
-			//read in the response
-			System.Text.Encoding enc = System.Text.Encoding.GetEncoding("utf-8");
-			System.IO.StreamReader responseReader = new System.IO.StreamReader(rstream, enc);
-			string response = responseReader.ReadLine();
-
-			//clean up.  shouldn't be necessary except when things go wrong
-			responseReader.Close();
-			rstream.Close();		
-			podResponse.Close();
-
-			return response;
+			using (WebResponse podResponse = podQuery.GetResponse())
+			using (System.IO.Stream rstream = podResponse.GetResponseStream())
+			{
+				//read in the response
+				System.Text.Encoding enc = System.Text.Encoding.GetEncoding("utf-8");
+				using (System.IO.StreamReader responseReader = new System.IO.StreamReader(rstream, enc))
+				{
+					return responseReader.ReadLine();
+				}
+			}
 		}
 	}
 

@@ -84,9 +84,9 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
 			}
 
 			currentLine = configFile.ReadLine();
-			if (currentLine.StartsWith("accept="))
+			if (currentLine != null && currentLine.StartsWith("accept="))
 			{
-				currentLine = configFile.ReadLine();
+				currentLine = configFile.ReadLine() ?? "";
 				string[] splitString = currentLine.Split(new char[] {'='});
 				
 				//pull out the ip address if we find the connect line

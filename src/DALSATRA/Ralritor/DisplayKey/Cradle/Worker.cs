@@ -418,7 +418,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
                 log(mlsCode, keyId, Logger.Severity.Debug, e.ToString());
                 return false;
             }
-            catch (Exception e) {
+            catch (Exception e) when (!(e is BadChecksumException || e is InvalidKeyDataException)) {
                 log(mlsCode, keyId, Logger.Severity.Error, "Authentication Failed.");
                 log(mlsCode, keyId, Logger.Severity.Debug, e.ToString());
                 AUTHENTICATION_RETRIES--;
@@ -483,8 +483,8 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
                             break;
                     }
 
-                    // Any NACK, including the unhandled reason 5, removes the entered PIN and
-                    // spends one reset retry.
+                    // Any other NACK, reason 5 among them, removes the entered PIN and spends one
+                    // reset retry.
                     keyAuthenticationEditor.deleteFile();// delete the resetkey.conf file
                     RESETPIN_RETRIES--;
                     log(mlsCode, keyId, Logger.Severity.Error, "ResetPIN Failed.");
@@ -511,7 +511,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
                 log(mlsCode, keyId, Logger.Severity.Debug, e.ToString());
                 return false;
             }
-            catch (Exception e) {
+            catch (Exception e) when (!(e is BadChecksumException || e is InvalidKeyDataException)) {
                 log(mlsCode, keyId, Logger.Severity.Error, "ResetPIN Failed.");
                 log(mlsCode, keyId, Logger.Severity.Debug, e.ToString());
                 RESETPIN_RETRIES--;
@@ -680,6 +680,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
             Server s = new Server();
             try {
                 s.connect(hostName);
+                s.disconnect(null);
             }
             catch (System.Net.WebException e) {
                 if (e.Status == System.Net.WebExceptionStatus.ProxyNameResolutionFailure ||
