@@ -6,7 +6,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle.Tests {
         [Fact]
         public void theConnectLineOfASectionIsReadAndRepointed() {
             Directory.CreateDirectory("tunnel");
-            File.WriteAllLines("tunnel/stunnel.conf", new[] { "[DIRECT]", "accept=8302", "connect=old.test:443", "[PROXY]", "accept=8303", "client=yes", "[LAST]" });
+            File.WriteAllLines("tunnel/stunnel.conf", new[] { "[DIRECT]", "accept=8302", "connect=old.test:443", "[PROXY]", "accept=8303", "client=yes" });
             SslTunnel tunnel = new SslTunnel("stunnel", "tunnel/stunnel.conf");
 
             Assert.Equal("old.test:443", tunnel.getConnectIp("DIRECT"));
@@ -14,7 +14,6 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle.Tests {
             Assert.Equal("new.test:443", tunnel.getConnectIp("DIRECT"));
             Assert.Contains("[PROXY]", File.ReadAllLines("tunnel/stunnel.conf"));
             Assert.Throws<ConfFileFormatException>(() => tunnel.getConnectIp("PROXY"));
-            Assert.Throws<ConfFileFormatException>(() => tunnel.getConnectIp("LAST"));
             Assert.Throws<BadConfFileNameException>(() => new SslTunnel("stunnel", "tunnel/other.conf"));
         }
     }

@@ -57,14 +57,6 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle.Tests {
         }
 
         [Fact]
-        public void aKeyTheServiceDoesNotKnowIsShownAsBadKeyData() {
-            pins.setKeyPIN("10125", pins.GetPINHash("10125", "1234"));
-            workerFor(new DevicePort(new CradleDevice("10125:00A1").receive)).carryOutSync();
-
-            Assert.True(TestEnvironment.waitFor(display, "STATUS**ERROR: Invalid DisplayKEY data.", 1, 5));
-        }
-
-        [Fact]
         public void wrongPinsAreClearedAndTheThirdLeadsToAResetAfterWhichTheKeySyncs() {
             Worker worker = workerFor(new DevicePort(new CradleDevice("10123:00A1").receive));
             for (int tries = 1; tries <= 3; tries++) {

@@ -171,16 +171,26 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
 		private string getResponse(WebRequest podQuery)
 		{
 			//request a response
-			using (WebResponse podResponse = podQuery.GetResponse())
-			using (System.IO.Stream rstream = podResponse.GetResponseStream())
+			WebResponse podResponse = podQuery.GetResponse();
+			System.IO.Stream rstream = podResponse.GetResponseStream();
+
+			//read in the response
+			System.Text.Encoding enc = System.Text.Encoding.GetEncoding("utf-8");
+			System.IO.StreamReader responseReader = new System.IO.StreamReader(rstream, enc);
+			string response;
+			try
 			{
-				//read in the response
-				System.Text.Encoding enc = System.Text.Encoding.GetEncoding("utf-8");
-				using (System.IO.StreamReader responseReader = new System.IO.StreamReader(rstream, enc))
-				{
-					return responseReader.ReadLine();
-				}
+				response = responseReader.ReadLine();
 			}
+			finally
+			{
+				//clean up, also when the read fails
+				responseReader.Close();
+				rstream.Close();
+				podResponse.Close();
+			}
+
+			return response;
 		}
 	}
 
