@@ -346,13 +346,13 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
             // Waits for a 40-character PIN hash for this key in keyauthenticationinfo.conf. The
             // status text prompts the display to supply it. There are 5 checks, so at most 4 waits
             // of 15 seconds before giving up.
-            bool isPinExists = true;
+            bool isWaitingForPin = true;
             // number of checks, 15 seconds apart
             int counter = 5;
             string pin = string.Empty;
             // read from the file and check if PIN Exists
             KeyAuthenticationEditor keyAuthenticationEditor = new KeyAuthenticationEditor(KEY_CONFIG_PATH);
-            while (isPinExists) {
+            while (isWaitingForPin) {
                 pin = keyAuthenticationEditor.getKeyPIN(keyId.ToString());
                 // check if the pin exists else wait for 15 seconds
                 if (string.IsNullOrEmpty(pin) || pin.Length != 40) {
@@ -365,7 +365,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
                     Thread.Sleep(15000);
                 }
                 else {
-                    isPinExists = false;
+                    isWaitingForPin = false;
                 }
             }
 
@@ -428,12 +428,12 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
             return true;
         }
 
-        /** Initiate ResertPIN with server
+        /** Initiate ResetPIN with server
          *  Send request packet to server
          *  and receive new PIN
          */
         private bool ResetPIN() {
-            bool isPinExists = true;
+            bool isWaitingForPin = true;
             int counter = 5;
             string pin = string.Empty;
 
@@ -445,7 +445,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
                 System.IO.File.Delete(RESET_KEY_CONFIG_PATH);
 
             // read from the file and check if PIN Exists
-            while (isPinExists) {
+            while (isWaitingForPin) {
                 pin = keyAuthenticationEditor.getKeyPIN(keyId.ToString());
                 // check if the pin exists else wait for 15 seconds
                 if (string.IsNullOrEmpty(pin) || pin.Length != 4) {
@@ -458,7 +458,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
                     Thread.Sleep(15000);
                 }
                 else {
-                    isPinExists = false;
+                    isWaitingForPin = false;
                 }
             }
 
