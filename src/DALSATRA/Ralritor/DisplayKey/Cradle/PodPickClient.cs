@@ -85,7 +85,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle
 			{
 				// The parse only validates; the original response string is returned unchanged, so
 				// a host name would be rejected.
-				IPAddress addr = IPAddress.Parse(response);
+				IPAddress.Parse(response);
 			}
 			catch
 			{

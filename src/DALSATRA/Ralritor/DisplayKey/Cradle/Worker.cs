@@ -276,7 +276,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
             bool hasId = false;
             while (!hasId) {
                 try {
-                    System.Threading.Thread.Sleep(3000);
+                    Thread.Sleep(3000);
                     hasId = cradle.getId(out keyId, out mlsCode);
 
                     // Update GUI
@@ -496,7 +496,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
 
                 // On success, the new PIN is stored as a hash in the authentication file, and the
                 // plain-text reset file is removed.
-                keyAuthenticationGetHash.setKeyPIN(keyId.ToString(), keyAuthenticationGetHash.GetPINHash(keyId.ToString(), newPin.ToString()));
+                keyAuthenticationGetHash.setKeyPIN(keyId.ToString(), keyAuthenticationGetHash.GetPINHash(keyId.ToString(), newPin));
                 keyAuthenticationEditor.deleteFile();
                 return true;
             }
@@ -862,7 +862,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
         public void clearReadBuffer(Win32Com.ComPort port) {
             try {
                 byte[] tempBuf = new byte[PACKET_MAXSIZE];
-                port.Read(tempBuf, Worker.PACKET_MAXSIZE);
+                port.Read(tempBuf, PACKET_MAXSIZE);
             }
             catch (Win32Com.TimeoutException) {
                 return;
@@ -878,7 +878,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
             Console.WriteLine(string.Format("*** PACKET FROM {0} ***", src));
             Console.WriteLine(string.Empty);
             for (int i = 0; i < size; i++) {
-                Console.Write(string.Format(" {0:X2}", Convert.ToInt32(data[i])));
+                Console.Write(string.Format(" {0:X2}", data[i]));
                 if ((i + 1) % 16 == 0)
                     Console.WriteLine(string.Empty);
             }
