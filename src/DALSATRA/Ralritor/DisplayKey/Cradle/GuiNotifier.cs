@@ -77,8 +77,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
                 // init in the same process fails because the local port is already bound.
                 if (udpClient == null)
                     init();
-                byte[] sendBytes;
-                sendBytes = Encoding.ASCII.GetBytes("STATUS**" + text);
+                byte[] sendBytes = Encoding.ASCII.GetBytes("STATUS**" + text);
 
                 try {
                     udpClient.Send(sendBytes, sendBytes.Length, guiEndPoint);
@@ -93,8 +92,7 @@ namespace DALSATRA.Ralritor.DisplayKey.Cradle {
             lock (typeof(GuiNotifier)) {
                 if (udpClient == null)
                     init();
-                byte[] sendBytes;
-                sendBytes = Encoding.ASCII.GetBytes("CRADLEFW" + fwVersion);
+                byte[] sendBytes = Encoding.ASCII.GetBytes("CRADLEFW" + fwVersion);
 
                 try {
                     udpClient.Send(sendBytes, sendBytes.Length, guiEndPoint);
